@@ -18,7 +18,7 @@ namespace UnityEngine
 
         // A destroyed object compares equal to null, as in the engine.
         public static implicit operator bool(Object value) { return (object)value != null && !value.destroyed; }
-        public static bool operator ==(Object a, Object b) { return a || b ? ReferenceEquals(a, b) : true; }
+        public static bool operator ==(Object a, Object b) { return !a && !b || ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object other) { return this == other as Object; }
         public override int GetHashCode() { return base.GetHashCode(); }
@@ -376,11 +376,10 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 
