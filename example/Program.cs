@@ -18,11 +18,8 @@ namespace OneHandedEarlyAxe.Example
             GameContent content = new GameContent();
             ObjectDB db = content.Database();
             db.gameObject.SetActive(true);
-            GameObject network = new GameObject("_NetScene");
-            network.SetActive(false);
-            ZNetScene scene = network.AddComponent<ZNetScene>();
-            scene.m_prefabs.AddRange(content.Items);
-            network.SetActive(true);
+            ZNetScene scene = content.Scene();
+            scene.gameObject.SetActive(true);
             ObjectDB copy = new GameObject("_GameMain").AddComponent<ObjectDB>();
             copy.CopyOtherDB(db);
 

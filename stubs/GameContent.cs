@@ -94,6 +94,16 @@ public sealed class GameContent
         return equipment;
     }
 
+    // An inactive ZNetScene with this content's items as its prefabs: activating it runs its Awake.
+    public ZNetScene Scene()
+    {
+        GameObject network = new GameObject("_NetScene");
+        network.SetActive(false);
+        ZNetScene scene = network.AddComponent<ZNetScene>();
+        scene.m_prefabs.AddRange(Items);
+        return scene;
+    }
+
     private static GameObject Item(string name, string title)
     {
         GameObject item = new GameObject(name);

@@ -40,11 +40,8 @@ namespace OneHandedEarlyAxe.Tests
 
         internal static ZNetScene Scene()
         {
-            GameObject network = new GameObject("_NetScene");
-            network.SetActive(false);
-            ZNetScene scene = network.AddComponent<ZNetScene>();
-            scene.m_prefabs.AddRange(Content.Items);
-            network.SetActive(true);
+            ZNetScene scene = Content.Scene();
+            scene.gameObject.SetActive(true);
             return scene;
         }
 
@@ -317,9 +314,7 @@ namespace OneHandedEarlyAxe.Tests
         public void Network()
         {
             Host.Game();
-            GameObject network = new GameObject("_NetScene");
-            network.SetActive(false);
-            ZNetScene scene = network.AddComponent<ZNetScene>();
+            ZNetScene scene = Host.Content.Scene();
             Dictionary<int, GameObject> named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
             named[Host.Hash] = new GameObject(Plugin.PrefabName);
             InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => Host.Plugin.Network(scene));
