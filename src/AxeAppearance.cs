@@ -40,15 +40,15 @@ namespace OneHandedEarlyAxe
                 MeshRenderer renderer = mesh.AddComponent<MeshRenderer>();
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 renderer.receiveShadows = false;
-                Material[] ornate = source.GetComponent<MeshRenderer>().sharedMaterials;
-                materials = new Material[ornate.Length];
-                for (int i = 0; i < ornate.Length; i++)
+                Material[] sourceMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
+                materials = new Material[sourceMaterials.Length];
+                for (int i = 0; i < sourceMaterials.Length; i++)
                 {
-                    if (!ornate[i] || !ornate[i].mainTexture) throw new InvalidOperationException("Native axe atlas is missing.");
+                    if (!sourceMaterials[i] || !sourceMaterials[i].mainTexture) throw new InvalidOperationException("Native axe atlas is missing.");
                     materials[i] = new Material(shader);
-                    materials[i].mainTexture = ornate[i].mainTexture;
-                    materials[i].mainTextureScale = ornate[i].mainTextureScale;
-                    materials[i].mainTextureOffset = ornate[i].mainTextureOffset;
+                    materials[i].mainTexture = sourceMaterials[i].mainTexture;
+                    materials[i].mainTextureScale = sourceMaterials[i].mainTextureScale;
+                    materials[i].mainTextureOffset = sourceMaterials[i].mainTextureOffset;
                 }
                 renderer.sharedMaterials = materials;
                 GameObject lens = new GameObject("OHEA_IconCamera");
