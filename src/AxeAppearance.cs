@@ -109,12 +109,11 @@ namespace OneHandedEarlyAxe
         }
     }
 
-    [BepInPlugin("au.quarazo.onehandedearlyaxe", "One-Handed Early Axe", Version)]
+    [BepInPlugin(Id, "One-Handed Early Axe", Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Id must match the BepInPlugin string. PrefabName's stable hash is this item's network
-        /// identity.
+        /// PrefabName's stable hash is this item's network identity.
         /// </summary>
         public const string Id = "au.quarazo.onehandedearlyaxe", Version = "0.1.1", PrefabName = "OHEA_AxeEarly";
         /// <summary>
